@@ -121,7 +121,7 @@ namespace EdsMicroscope_23
                     _edsSource.Call(source => source.Reset());
                     _newContextHandle.WaitOne();
                 }
-            }).Wait();
+            }).GetAwaiter().GetResult();
         }
 
         public IContext GetActiveContext()
@@ -167,6 +167,11 @@ namespace EdsMicroscope_23
             }
         }
 
+        private void ReleaseColorSemManager(CoColorSemManager manager)
+        {
+            manager.ActiveContextChanged -= ColorSemManager_ActiveContextChanged;
+        }
+
         private void EnsureValidUnsafe()
         {
             if (_disposed)
@@ -178,6 +183,7 @@ namespace EdsMicroscope_23
         private void ConnectInstrument()
         {
             _colorSemManager = OM.InitiateConnection(om => (CoColorSemManager)om.GetObject("Instrument.AnalyticalData.ColorSEM.ColorSemManager"));
+            _colorSemManager.Call(manager => manager.ActiveContextChanged += ColorSemManager_ActiveContextChanged);
             _edsSource = OM.InitiateConnection(om => (CoColorSemEdsSource)om.GetObject("Instrument.AnalyticalData.ColorSEM.ColorSemEdsSource"));
             //XT-29256
             _ccdDataSources = OM.InitiateConnection(om => new List<IImageDataSource> {

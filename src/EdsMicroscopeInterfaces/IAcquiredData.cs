@@ -1,0 +1,9 @@
+namespace EdsMicroscopeInterfaces
+{
+    public interface IAcquiredData
+    {
+        long TotalCounts { get; }
+
+        uint CountRate { get; }
+    }
+}

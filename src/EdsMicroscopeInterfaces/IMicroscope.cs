@@ -1,0 +1,13 @@
+namespace EdsMicroscopeInterfaces
+{
+    public interface IMicroscope
+    {
+        void EnableEdsSource();
+
+        void ForceNewContext();
+
+        IContext GetActiveContext();
+
+        ISpectrumSource GetSpectrumSource();
+    }
+}

@@ -1,0 +1,9 @@
+namespace EdsMicroscopeInterfaces
+{
+    public interface ISpectrumSource
+    {
+        IAcquiredData AcquiredData { get; }
+
+        void Reset();
+    }
+}
