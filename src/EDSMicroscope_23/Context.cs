@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Remoting.Lifetime;
 using System.Security.Permissions;
-using Common;
 using Common.ComAdapters;
 using EdsMicroscopeInterfaces;
 using Fei.XT.Instrument.gen;

@@ -8,7 +8,6 @@ using Common;
 using Common.ComAdapters;
 using EdsMicroscopeInterfaces;
 using Fei.XT.Instrument.gen;
-using OMPathLiterals;
 
 namespace EdsMicroscope_23
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.Remoting.Lifetime;
-using Common;
 using EdsMicroscopeInterfaces;
 using Fei.XT.Instrument.gen;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.Remoting.Lifetime;
 using System.Threading.Tasks;
-using EdsMicroscope_23;
 using Fei.XT.Instrument.gen;
 using Xunit;
 
