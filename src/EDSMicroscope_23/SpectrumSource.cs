@@ -37,7 +37,7 @@ namespace EdsMicroscope_23
 
         #endregion
 
-        #region ISpectrum Interface
+        #region ISpectrumSource Interface
 
         public IAcquiredData AcquiredData => GetAcquiredData();
 
